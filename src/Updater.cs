@@ -344,7 +344,7 @@ namespace selvovio
             Directory.CreateDirectory(stagingDir);
 
             // Zip Slip 방지를 위해 반드시 stagingDir 하위만 허용
-            string stagingFull = Path.GetFullPath(stagingDir).TrimEnd('\\');
+            string stagingFull = Path.GetFullPath(stagingDir).TrimEnd(Path.DirectorySeparatorChar);
             int extracted = 0;
 
             using (ZipArchive archive = ZipFile.OpenRead(zipFilePath))
@@ -357,14 +357,14 @@ namespace selvovio
                         continue; // 제외 목록에 있는 파일은 스테이징에서 제외
                     }
 
-                    string rel = (entry.FullName ?? "").Replace('/', '\\');
+                    string rel = (entry.FullName ?? "").Replace('/', Path.DirectorySeparatorChar);
                     if (string.IsNullOrWhiteSpace(rel) || rel.Contains("..") || Path.IsPathRooted(rel) || rel.IndexOf(':') >= 0)
                     {
                         throw new InvalidDataException("ZIP 경로가 올바르지 않습니다: " + entry.FullName);
                     }
 
                     string targetPath = Path.GetFullPath(Path.Combine(stagingDir, rel));
-                    if (!targetPath.StartsWith(stagingFull + "\\", StringComparison.OrdinalIgnoreCase)
+                    if (!targetPath.StartsWith(stagingFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                         && !string.Equals(targetPath, stagingFull, StringComparison.OrdinalIgnoreCase))
                     {
                         throw new InvalidDataException("ZIP 경로가 올바르지 않습니다: " + entry.FullName);
@@ -455,7 +455,7 @@ namespace selvovio
 
             foreach (string sourceFile in stagedFiles)
             {
-                string rel = sourceFile.Substring(stagingDir.Length).TrimStart('\\');
+                string rel = sourceFile.Substring(stagingDir.Length).TrimStart(Path.DirectorySeparatorChar);
                 string dest = Path.Combine(appDir, rel);
                 string destDir = Path.GetDirectoryName(dest);
                 if (!string.IsNullOrEmpty(destDir)) Directory.CreateDirectory(destDir);
@@ -527,12 +527,12 @@ namespace selvovio
             Directory.CreateDirectory(destinationDir);
             foreach (string d in Directory.GetDirectories(sourceDir, "*", SearchOption.AllDirectories))
             {
-                string rel = d.Substring(sourceDir.Length).TrimStart('\\');
+                string rel = d.Substring(sourceDir.Length).TrimStart(Path.DirectorySeparatorChar);
                 Directory.CreateDirectory(Path.Combine(destinationDir, rel));
             }
             foreach (string f in Directory.GetFiles(sourceDir, "*", SearchOption.AllDirectories))
             {
-                string rel = f.Substring(sourceDir.Length).TrimStart('\\');
+                string rel = f.Substring(sourceDir.Length).TrimStart(Path.DirectorySeparatorChar);
                 string dest = Path.Combine(destinationDir, rel);
                 string parent = Path.GetDirectoryName(dest);
                 if (!string.IsNullOrEmpty(parent)) Directory.CreateDirectory(parent);
