@@ -709,6 +709,7 @@ namespace selvovio
 
             // 제외 목록 파일 로드
             LoadExcludeList(appDir, exclFiles, exclDirs);
+            bool backupDone = false;
 
             try
             {
@@ -726,6 +727,7 @@ namespace selvovio
                 // 삭제 실패/복사 실패 시에도 전체 업데이트 실패로 처리합니다.
                 RaiseStatus("기존 버전을 백업 중입니다...");
                 BackupCurrentVersion(appDir, backupDir, exclFiles, exclDirs);
+                backupDone = true;
 
                 RaiseStatus("새 버전 파일 적용 중입니다...");
                 ApplyStagedFiles(appDir, stagingDir, exclFiles, exclDirs);
@@ -734,7 +736,7 @@ namespace selvovio
             catch (Exception ex)
             {
                 WriteLog("[오류] 업데이트 적용 실패: " + ex.Message);
-                if (Directory.Exists(backupDir))
+                if (backupDone)
                 {
                     RaiseStatus("업데이트 실패. 백업 복구 중입니다...");
                     RestoreBackup(appDir, backupDir, exclFiles, exclDirs);

@@ -167,6 +167,21 @@ namespace selvovio.Tests
         }
 
         [Fact]
+        public async Task FailedBackupLeavesFolderAlone()
+        {
+            string app = NewApp();
+            AddRelease(app, "1.1.0", "main.txt");
+            string dir = NewAppFolder();
+            string before = Snapshot(dir);
+            using (new FileStream(Path.Combine(dir, "old.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            using (Updater updater = NewUpdater(app, dir))
+            {
+                await Assert.ThrowsAnyAsync<IOException>(() => updater.CheckAndUpdateAsync(info => true));
+            }
+            Assert.Equal(before, Snapshot(dir));
+        }
+
+        [Fact]
         public async Task ReleaseThatIsNotZipIsRefused()
         {
             string app = NewApp();
