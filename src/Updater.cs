@@ -48,8 +48,7 @@ namespace selvovio
             _currentVersion = currentVersion.Trim();
             _applicationPath = applicationPath;
             _applicationDirectory = Path.GetDirectoryName(_applicationPath);
-            string safeApp = MakeSafeFileName(_appName);
-            _logFilePath = Path.Combine(_applicationDirectory, safeApp + "_update.log");
+            _logFilePath = Path.Combine(_applicationDirectory, MakeSafeFileName(_appName) + "_update.log");
 
             _webClient = new WebClient { Encoding = System.Text.Encoding.UTF8 };
 
@@ -238,9 +237,7 @@ namespace selvovio
                     updateCheck.updateInfo.version, updateCheck.updateInfo.fileName));
 
                 // 4단계: 업데이트 실행
-                bool result = await PerformUpdateAsync(updateCheck.updateInfo);
-
-                return result;
+                return await PerformUpdateAsync(updateCheck.updateInfo);
             }
             catch (Exception ex)
             {
